@@ -1118,14 +1118,14 @@ namespace WiresAI
             // If any patch fails, every patch from this plugin is removed, so nothing runs half
             // patched.
             try { _harmony.PatchAll(typeof(WiresAIPlugin).Assembly); Logger.LogInfo("Wire's AI " + Version + " active."); }
-            catch (Exception ex) { Logger.LogError("Wire's AI patches FAILED: " + ex); _harmony.UnpatchSelf(); }
+            catch (Exception ex) { Logger.LogError("Wire's AI patches FAILED: " + ex); _harmony.UnpatchAll(_harmony.Id); }
         }
         private static void AddSynced(ConfigEntryBase e)
         {
             if (e is ConfigEntry<bool> be) Sync.AddConfigEntry(be).SynchronizedConfig = true;
             else if (e is ConfigEntry<float> fe) Sync.AddConfigEntry(fe).SynchronizedConfig = true;
         }
-        private void OnDestroy() { if (_harmony != null) _harmony.UnpatchSelf(); Instance = null; }
+        private void OnDestroy() { if (_harmony != null) _harmony.UnpatchAll(_harmony.Id); Instance = null; }
         private bool Active { get { return _enabled.Value; } }
         internal static bool On { get { return Instance != null && Instance.Active; } }
         private static uint SeedFromZdo(ZDO zdo)
