@@ -1791,7 +1791,8 @@ namespace WiresAI
         {
             /// <summary>
             /// Positions are divided by 24 before rounding, so spawners in the same 24 m cell share
-            /// a group. For example, x = 100 and x = 110 both round to 4.
+            /// a group. For example, x = 90 and x = 100 both round to 4 (3.75 and 4.17), while
+            /// x = 110 rounds to 5 (4.58).
             /// </summary>
             private static void Prefix(CreatureSpawner __instance) { _pendingGroup = GroupHash(__instance.transform.position / 24f, 13L); }
             private static void Postfix() { _pendingGroup = 0L; }

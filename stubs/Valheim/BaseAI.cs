@@ -56,14 +56,14 @@ public class BaseAI : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanSenseTarget(Character target, bool passiveAggresive)
     { return CanSeeTarget(target) || Vector3.Distance(target.transform.position, transform.position) < m_hearRange; }
-    // Within dist of the point it stops and returns true; else it heads there.
+    // Within dist of the point it stops and returns true; else it heads there, where a path leads.
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
         Vector3 to = point - transform.position;
         if (!m_character.IsFlying()) to.y = 0f;
         if (to.magnitude <= Mathf.Max(dist, .1f)) { StopMoving(); return true; }
-        MoveTowards(to, run);
+        if (HavePath(point)) MoveTowards(to, run); else StopMoving();
         return false;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
