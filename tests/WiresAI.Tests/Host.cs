@@ -49,11 +49,12 @@ namespace WiresAI.Tests
             prefab.GetComponent<Player>().m_health = health;
             return Spawn<Player>(prefab, x, z);
         }
-        protected GameObject Wall(Vector3 center, Vector3 size)
+        protected T Make<T>(float x = 0f, float z = 0f) where T : Component, new()
         {
-            GameObject go = new GameObject("Wall"); go.AddComponent<Collider>().bounds = new Bounds(center, size); _made.Add(go);
-            return go;
+            GameObject go = new GameObject(typeof(T).Name); go.transform.position = new Vector3(x, 0f, z); _made.Add(go);
+            return go.AddComponent<T>();
         }
+        protected void Wall(Vector3 center, Vector3 size) => Make<Collider>().bounds = new Bounds(center, size);
         protected static void Run(float seconds, Action eachFrame = null)
         { for (int i = 0; i < Mathf.RoundToInt(seconds / .05f); i++) { HostLoop.Frame(.05f); eachFrame?.Invoke(); } }
         // The plugin's own tables and counters.
