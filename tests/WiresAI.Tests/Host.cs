@@ -38,6 +38,8 @@ namespace WiresAI.Tests
             UnityEngine.Object.Destroy(Loader);
             Console.SetOut(_out);
         }
+        // The next creature's ZDO id, and so its seed.
+        protected static void NextId(uint id) => Traverse.Create(typeof(ZNetView)).Field("s_nextID").SetValue(id - 1u);
         protected ConfigEntry<T> Setting<T>(string section, string key) => Plugin.Config.Bind(section, key, default(T), "");
         protected void Verbose() => Setting<bool>("Debug", "Verbose behaviour log").Value = true;
         protected static GameObject Wolf() => Prefabs.Creature("Wolf", Character.Faction.ForestMonsters, 80f, 7f, Prefabs.Weapon("bite", 12f, 1.8f, 1.2f, .7f, .3f), Prefabs.Weapon("claw", 9f, 2.2f, 2f));
@@ -67,5 +69,6 @@ namespace WiresAI.Tests
         private protected static Individual Of(Component c) => Traverse.Create(Lookup("Phys", c.GetComponent<Character>())).Field<Individual>("Individual").Value;
         protected static int Counter(string name) => Traverse.Create(typeof(WiresAIPlugin)).Field<int>(name).Value;
         protected static Traverse Field(object o, string name) => Traverse.Create(o).Field(name);
+        protected static Vector3 MoveDir(Component c) => Field(c.GetComponent<Character>(), "m_moveDir").GetValue<Vector3>();
     }
 }
