@@ -44,8 +44,7 @@ namespace WiresAI.Tests
             Assert.True(pressed < 1f);
             Assert.Contains("bossPhase=2 ", Log);
             // A hit of 10 % of max health, over the 8 % bar, gives it a breather.
-            HitData hit = new HitData { m_damage = new HitData.DamageTypes { m_damage = 8f } }; hit.SetAttacker(hero);
-            boss.Damage(hit);
+            Hit(boss, hero, 8f);
             Assert.True(ai.m_minAttackInterval > pressed);
             Setting<bool>("General", "Boss escalating aggression").Value = false;
             Run(.5f);

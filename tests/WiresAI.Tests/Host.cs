@@ -59,6 +59,11 @@ namespace WiresAI.Tests
         protected void Wall(Vector3 center, Vector3 size) => Make<Collider>().bounds = new Bounds(center, size);
         protected static void Run(float seconds, Action eachFrame = null)
         { for (int i = 0; i < Mathf.RoundToInt(seconds / .05f); i++) { HostLoop.Frame(.05f); eachFrame?.Invoke(); } }
+        protected static void Hit(Character c, Character by, float damage)
+        {
+            HitData hit = new HitData { m_damage = new HitData.DamageTypes { m_damage = damage } }; hit.SetAttacker(by);
+            c.Damage(hit);
+        }
         // The plugin's own tables and counters.
         protected static object Lookup(string table, object key)
         {

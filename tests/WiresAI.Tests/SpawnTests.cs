@@ -97,7 +97,9 @@ namespace WiresAI.Tests
             Assert.NotEqual(cell, Group(c.Spawn()));
             SpawnArea area = Make<SpawnArea>(-50f);
             area.m_prefabs.Add(Wolf());
-            Assert.Equal(Group(area.SpawnOne()), Group(area.SpawnOne()));
+            long areaGroup = Group(area.SpawnOne());
+            Assert.NotEqual(0L, areaGroup);
+            Assert.Equal(areaGroup, Group(area.SpawnOne()));
             Assert.Equal(0L, Group(Spawn<Character>(Wolf(), 0f, 30f)));
         }
         private static Character Spawn(SpawnSystem system, SpawnSystem.SpawnData data, float x) => system.Spawn(data, new Vector3(x, 0f, 0f), false).GetComponent<Character>();
