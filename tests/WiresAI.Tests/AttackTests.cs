@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 using WiresAI.Example;
 using Xunit;
@@ -100,6 +101,7 @@ namespace WiresAI.Tests
                 for (int i = 0; i < pack.Length; i++)
                 {
                     float w = Chain(pack[i]).Weight("bite");
+                    Assert.InRange(w, .3f, 3f);
                     if (w != was[i] && w < 3f) lessons.Add((w / was[i]).ToString("F3"));
                     was[i] = w; chained |= Chain(pack[i]).Left >= 0;
                 }
@@ -188,6 +190,46 @@ namespace WiresAI.Tests
             // The clip's hit event at 0.3 s, played at the swing's speed, measured to the frame (0.05 s).
             float measured = ((Dictionary<ItemDrop.ItemData.SharedData, float>)HarmonyLib.AccessTools.Field(typeof(WiresAIPlugin), "HitDelay").GetValue(null))[bite];
             Assert.InRange(measured, .3f / Of(wolf).AnimSpeed - .001f, .3f / Of(wolf).AnimSpeed + .05f);
+        }
+
+        [Fact]
+        public void MovingTargetIsClosedOnFeintedAndJudgedAfreshEachSwing()
+        {
+            Player hero = Hero();
+            SpawnSystem system = Make<SpawnSystem>(); SpawnSystem.SpawnData data = new SpawnSystem.SpawnData { m_prefab = Wolf() };
+            Character[] pack = Enumerable.Range(0, 3).Select(i => system.Spawn(data, new Vector3(-2f + 2f * i, 0f, -8f), false).GetComponent<Character>()).ToArray();
+            bool closedIn = false, feinted = false; int frame = 0;
+            bool[] swinging = new bool[3]; float[] judged = { float.NaN, float.NaN, float.NaN };
+            Run(20f, () =>
+            {
+                float a = ++frame * .025f;   // the hero walks a circle
+                Field(hero, "m_moveDir").SetValue(new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)));
+                for (int i = 0; i < 3; i++)
+                {
+                    object step = Lookup("ChainStates", pack[i].GetComponent<MonsterAI>()); Traverse b = Brain(pack[i]);
+                    closedIn |= step != null && Field(step, "Stepping").GetValue<bool>() && Field(step, "StepRun").GetValue<bool>();
+                    feinted |= b.Field<bool>("HoldIsFeint").Value && b.Field<float>("HoldUntil").Value > Time.time;
+                    if (pack[i].InAttack() && !swinging[i]) { Assert.NotEqual(judged[i], b.Field<float>("JudgeErr").Value); judged[i] = b.Field<float>("JudgeErr").Value; }
+                    swinging[i] = pack[i].InAttack();
+                }
+            });
+            Assert.True(closedIn && feinted);
+        }
+
+        [Fact]
+        public void SwingStartsEarlyForATargetWalkingIntoReach()
+        {
+            Time.time = 5f;   // the weapon's interval has passed
+            Player hero = Hero();
+            NextId(6);
+            Humanoid wolf = Spawn<Humanoid>(Wolf(), 0f, -12f);
+            float early = 0f;
+            Run(3f, () =>
+            {
+                Field(hero, "m_moveDir").SetValue(-Vector3.forward);
+                if (wolf.InAttack() && early == 0f) early = Vector3.Distance(hero.transform.position, wolf.transform.position) - hero.GetRadius() - wolf.GetCurrentWeapon().m_shared.m_aiAttackRange;
+            });
+            Assert.True(early > 0f);   // beyond reach when the swing began
         }
 
         [Fact]

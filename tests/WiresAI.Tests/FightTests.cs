@@ -7,10 +7,11 @@ namespace WiresAI.Tests
 {
     public sealed class FightTests : Host
     {
-        private Character[] Pack(params uint[] ids)
+        private Character[] Pack(params uint[] ids) => Pack(ids, ids.Select((_, i) => new Vector3(-2f + 2f * i, 0f, -8f)).ToArray());
+        private Character[] Pack(uint[] ids, Vector3[] at)
         {
             SpawnSystem system = Make<SpawnSystem>(); SpawnSystem.SpawnData data = new SpawnSystem.SpawnData { m_prefab = Wolf() };
-            return ids.Select((id, i) => { NextId(id); return system.Spawn(data, new Vector3(-2f + 2f * i, 0f, -8f), false).GetComponent<Character>(); }).ToArray();
+            return ids.Select((id, i) => { NextId(id); return system.Spawn(data, at[i], false).GetComponent<Character>(); }).ToArray();
         }
         private static string Posture(Component c) => Brain(c).Field("Action").GetValue().ToString();
 
@@ -78,6 +79,47 @@ namespace WiresAI.Tests
         }
 
         [Fact]
+        public void CirclingGivesWayToAReadyAttack()
+        {
+            Time.time = 5f;   // the weapon's interval has passed
+            Player hero = Hero();
+            MonsterAI ai = Spawn<MonsterAI>(Wolf(), 0f, -1.5f);
+            Hit(ai.GetComponent<Character>(), hero, .1f);   // a brain and a target, before any frame
+            Assert.Equal("None", Brain(ai).Field("Maneuver").GetValue().ToString());
+            System.Reflection.MethodInfo circle = AccessTools.Method(typeof(BaseAI), "RandomMovementArroundPoint");
+            Field(ai, "m_pauseTimer").SetValue(9f);
+            circle.Invoke(ai, new object[] { .05f, hero.transform.position, 2f, true });
+            Assert.Equal(Vector3.zero, MoveDir(ai));
+            Assert.Equal(0f, Field(ai, "m_pauseTimer").GetValue<float>());
+            hero.transform.position = new Vector3(0f, 0f, 4f);   // out of reach: it circles
+            circle.Invoke(ai, new object[] { .05f, hero.transform.position, 2f, true });
+            Assert.NotEqual(Vector3.zero, MoveDir(ai));
+        }
+
+        [Fact]
+        public void ShotFromHidingGoesToLook()
+        {
+            Player hero = Hero(0f, -10f);
+            NextId(2);
+            MonsterAI ai = Spawn<MonsterAI>(Wolf(), 0f, 0f);   // facing away from the shot
+            Hit(ai.GetComponent<Character>(), hero, 5f);
+            Vector3 look = Field(ai, "m_lastKnownTargetPos").GetValue<Vector3>();
+            // A dull one heads roughly that way (±30°), half the distance; a clever one straight there.
+            Assert.True(Vector3.Angle(look, hero.transform.position) <= 30f && look.magnitude >= 4.9f && look.magnitude <= 10.01f, look.ToString());
+            Assert.True(Brain(ai).Field<bool>("Searching").Value);
+        }
+
+        [Fact]
+        public void WithoutFactionAwarenessThereIsNoPack()
+        {
+            Setting<bool>("General", "Faction-aware encounters").Value = false;
+            Hero();
+            Character[] pack = Pack(2, 3, 4);
+            Run(1f);
+            Assert.All(pack, w => Assert.True(Brain(w).Field<int>("Mates").Value == 0 && Brain(w).Field("Leader").GetValue() == (object)w && Brain(w).Field<int>("Allies").Value == 1));
+        }
+
+        [Fact]
         public void UnreachableTargetIsDetouredThenGivenUp()
         {
             Verbose();
@@ -110,8 +152,10 @@ namespace WiresAI.Tests
         [Fact]
         public void RetreatRunsTowardTheLeaderAndEndsOnTime()
         {
-            Hero();
-            Character[] pack = Pack(6, 16);   // a bold leader and a timid wolf
+            Hero().m_blocking = true;   // nothing gets through: no confidence to stay for
+            // A bold leader, out of sight behind the pack, and a wolf of little courage.
+            Character[] pack = Pack(new uint[] { 6, 10 }, new[] { new Vector3(0f, 0f, -25f), new Vector3(0f, 0f, -8f) });
+            pack[0].transform.rotation = Quaternion.Euler(0f, 180f, 0f);
             Character timid = pack[1];
             timid.SetHealth(.15f * timid.GetMaxHealth());
             int fled = 0;
@@ -126,6 +170,7 @@ namespace WiresAI.Tests
                 fled++;
             });
             Assert.True(fled > 0);
+            Assert.True(pack[0].GetComponent<MonsterAI>().IsAlerted());   // the pack was alerted
             Assert.Equal(0, Counter("_retreating"));
         }
 
@@ -154,6 +199,9 @@ namespace WiresAI.Tests
             hero.m_ghostMode = true;
             Assert.False(ai.CanSenseTarget(hero, false));
             hero.m_ghostMode = false;
+            Setting<float>("Tuning", "Behaviour strength").Value = 0f;
+            Assert.False(ai.CanSenseTarget(hero, false));
+            Setting<float>("Tuning", "Behaviour strength").Value = 1f;
             Make<ZoneSystem>().SetGlobalKey(GlobalKeys.PassiveMobs);
             Assert.False(ai.CanSenseTarget(hero, false));
         }
