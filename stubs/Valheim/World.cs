@@ -94,7 +94,7 @@ public static class HostLoop
     public static void Frame(float dt)
     {
         Time.deltaTime = dt; Time.time += dt; Time.frameCount++;
-        foreach (Character c in Character.GetAllCharacters().ToArray()) if (!c.IsDead() && c != null) c.CustomFixedUpdate(dt);
+        foreach (Character c in Character.GetAllCharacters().ToArray()) if (c != null && !c.IsDead()) c.CustomFixedUpdate(dt);
         foreach (BaseAI ai in BaseAI.BaseAIInstances.ToArray()) if (ai != null) ai.UpdateAI(dt);
     }
 }

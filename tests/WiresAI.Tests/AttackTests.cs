@@ -48,8 +48,7 @@ namespace WiresAI.Tests
         {
             Verbose();
             Player hero = Hero();
-            SpawnSystem system = Make<SpawnSystem>(); SpawnSystem.SpawnData data = new SpawnSystem.SpawnData { m_prefab = Wolf() };
-            Character[] pack = Enumerable.Range(0, 3).Select(i => system.Spawn(data, new Vector3(-2f + 2f * i, 0f, -8f), false).GetComponent<Character>()).ToArray();
+            Character[] pack = Pack(Wolf(), 3);
             Run(.5f);
             Character leader = pack[2], mate = pack[1], left = pack[0];
             Assert.Same(leader, Brain(left).Field("Leader").GetValue());
@@ -89,8 +88,7 @@ namespace WiresAI.Tests
         public void SwingsAreLearnedSharedAndChained()
         {
             Player hero = Hero();
-            SpawnSystem system = Make<SpawnSystem>(); SpawnSystem.SpawnData data = new SpawnSystem.SpawnData { m_prefab = Biter() };
-            Character[] pack = Enumerable.Range(0, 3).Select(i => system.Spawn(data, new Vector3(-2f + 2f * i, 0f, -8f), false).GetComponent<Character>()).ToArray();
+            Character[] pack = Pack(Biter(), 3);
             float[] was = { 1f, 1f, 1f };
             HashSet<string> lessons = new HashSet<string>();
             bool chained = false;
@@ -162,8 +160,7 @@ namespace WiresAI.Tests
             GameObject mead = Prefabs.Weapon("mead", 0f, 0f, 0f); mead.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
             GameObject prefab = Prefabs.Player(Prefabs.Weapon("sword", 30f, 2.2f, .8f, .8f, .35f), mead, mead, mead, mead, mead, mead); prefab.GetComponent<Player>().m_health = 1000f;
             Player hero = Spawn<Player>(prefab, 0f, 0f);
-            SpawnSystem system = Make<SpawnSystem>(); SpawnSystem.SpawnData data = new SpawnSystem.SpawnData { m_prefab = Biter() };
-            Character[] pack = Enumerable.Range(0, 3).Select(i => system.Spawn(data, new Vector3(-2f + 2f * i, 0f, -8f), false).GetComponent<Character>()).ToArray();
+            Character[] pack = Pack(Biter(), 3);
             int frame = 0;
             Run(12f, () =>
             {
@@ -196,8 +193,7 @@ namespace WiresAI.Tests
         public void MovingTargetIsClosedOnFeintedAndJudgedAfreshEachSwing()
         {
             Player hero = Hero();
-            SpawnSystem system = Make<SpawnSystem>(); SpawnSystem.SpawnData data = new SpawnSystem.SpawnData { m_prefab = Wolf() };
-            Character[] pack = Enumerable.Range(0, 3).Select(i => system.Spawn(data, new Vector3(-2f + 2f * i, 0f, -8f), false).GetComponent<Character>()).ToArray();
+            Character[] pack = Pack(Wolf(), 3);
             bool closedIn = false, feinted = false; int frame = 0;
             bool[] swinging = new bool[3]; float[] judged = { float.NaN, float.NaN, float.NaN };
             Run(20f, () =>
@@ -237,8 +233,7 @@ namespace WiresAI.Tests
         {
             Verbose();
             Player hero = Hero();
-            SpawnSystem system = Make<SpawnSystem>(); SpawnSystem.SpawnData data = new SpawnSystem.SpawnData { m_prefab = Biter() };
-            Character[] pack = Enumerable.Range(0, 4).Select(i => system.Spawn(data, new Vector3(-3f + 2f * i, 0f, -6f), false).GetComponent<Character>()).ToArray();
+            Character[] pack = Pack(Biter(), 4, -6f);
             int most = 0;
             Run(15f, () => most = Mathf.Max(most, pack.Count(w => w.InAttack())));
             Assert.InRange(most, 1, 3);

@@ -7,19 +7,13 @@ namespace WiresAI.Tests
 {
     public sealed class FightTests : Host
     {
-        private Character[] Pack(params uint[] ids) => Pack(ids, ids.Select((_, i) => new Vector3(-2f + 2f * i, 0f, -8f)).ToArray());
-        private Character[] Pack(uint[] ids, Vector3[] at)
-        {
-            SpawnSystem system = Make<SpawnSystem>(); SpawnSystem.SpawnData data = new SpawnSystem.SpawnData { m_prefab = Wolf() };
-            return ids.Select((id, i) => { NextId(id); return system.Spawn(data, at[i], false).GetComponent<Character>(); }).ToArray();
-        }
         private static string Posture(Component c) => Brain(c).Field("Action").GetValue().ToString();
 
         [Fact]
         public void PackPicksPosturesTheBoldestLeadsAndVanillaComesBack()
         {
             Player hero = Hero();
-            Character[] pack = Pack(2, 3, 4);
+            Character[] pack = Pack(Wolf(), 3);
             Run(1f);
             Assert.All(pack, w => Assert.NotEqual("Vanilla", Posture(w)));
             Assert.All(pack, w => Assert.NotEqual(1f, w.GetComponent<MonsterAI>().m_minAttackInterval));
@@ -57,7 +51,7 @@ namespace WiresAI.Tests
         {
             Verbose();
             Hero();
-            Character[] pack = Pack(2, 3, 4);
+            Character[] pack = Pack(Wolf(), 3);
             System.Reflection.MethodInfo point = AccessTools.Method(typeof(WiresAIPlugin), "ManeuverPoint");
             float[] running = new float[pack.Length];   // the end of the maneuver each ran at the last frame
             int checkedFrames = 0;
@@ -114,7 +108,7 @@ namespace WiresAI.Tests
         {
             Setting<bool>("General", "Faction-aware encounters").Value = false;
             Hero();
-            Character[] pack = Pack(2, 3, 4);
+            Character[] pack = Pack(Wolf(), 3);
             Run(1f);
             Assert.All(pack, w => Assert.True(Brain(w).Field<int>("Mates").Value == 0 && Brain(w).Field("Leader").GetValue() == (object)w && Brain(w).Field<int>("Allies").Value == 1));
         }
@@ -154,8 +148,8 @@ namespace WiresAI.Tests
         {
             Hero().m_blocking = true;   // nothing gets through: no confidence to stay for
             // A bold leader, out of sight behind the pack, and a wolf of little courage.
-            Character[] pack = Pack(new uint[] { 6, 10 }, new[] { new Vector3(0f, 0f, -25f), new Vector3(0f, 0f, -8f) });
-            pack[0].transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+            Character[] pack = Pack(Wolf(), 2, -8f, 6, 10);
+            pack[0].transform.position = new Vector3(0f, 0f, -25f); pack[0].transform.rotation = Quaternion.Euler(0f, 180f, 0f);
             Character timid = pack[1];
             timid.SetHealth(.15f * timid.GetMaxHealth());
             int fled = 0;
@@ -210,7 +204,7 @@ namespace WiresAI.Tests
         public void DestroyedMidManeuverGivesItsCountsBack()
         {
             Hero();
-            Character[] pack = Pack(2, 3, 4);
+            Character[] pack = Pack(Wolf(), 3);
             GameObject prefab = Wolf(); prefab.name = "Deathsquito"; prefab.GetComponent<Character>().m_flying = true;
             Spawn<Character>(prefab, 0f, -10f);
             Run(.5f);

@@ -51,6 +51,14 @@ namespace WiresAI.Tests
             prefab.GetComponent<Player>().m_health = health;
             return Spawn<Player>(prefab, x, z);
         }
+        // One roll of a spawn system, in one frame: a pack in a row at z, with the given ZDO ids if any.
+        protected Character[] Pack(GameObject prefab, int count, float z = -8f, params uint[] ids)
+        {
+            SpawnSystem system = Make<SpawnSystem>(); SpawnSystem.SpawnData data = new SpawnSystem.SpawnData { m_prefab = prefab };
+            Character[] pack = new Character[count];
+            for (int i = 0; i < count; i++) { if (i < ids.Length) NextId(ids[i]); pack[i] = system.Spawn(data, new Vector3(-2f + 2f * i, 0f, z), false).GetComponent<Character>(); }
+            return pack;
+        }
         protected T Make<T>(float x = 0f, float z = 0f) where T : Component, new()
         {
             GameObject go = new GameObject(typeof(T).Name); go.transform.position = new Vector3(x, 0f, z); _made.Add(go);
