@@ -13,7 +13,7 @@ namespace WiresAI
         internal static float SpreadScale = 1f;                   // the "Stat spread" setting, 0..2
         // Per species: aggression bias, courage bias, group factor, fear sensitivity, loss-rage bias.
         private static readonly float[] Default = { 0f, 0f, 1f, 1f, 1f };
-        private static readonly Dictionary<string, float[]> Species_ = new Dictionary<string, float[]>
+        private static readonly Dictionary<string, float[]> Biases = new Dictionary<string, float[]>
         {
             { "Greydwarf", new[] { .1f, -.2f, 1.1f, 1.2f, 1f } }, { "Troll", new[] { .3f, .5f, .3f, .6f, .6f } },
             { "TrollFrost", new[] { .4f, .6f, .3f, .5f, .6f } }, { "Wolf", new[] { .3f, .1f, 1.4f, .9f, 1.4f } },
@@ -61,7 +61,7 @@ namespace WiresAI
             float[] s = Bias(species);
             Aggression = s[0]; Courage = s[1]; SpeciesGroupFactor = s[2]; FearSensitivity = s[3]; LossRageBias = s[4];
         }
-        private static float[] Bias(string species) { return Species_.TryGetValue(species, out float[] s) ? s : Default; }
+        private static float[] Bias(string species) { return Biases.TryGetValue(species, out float[] s) ? s : Default; }
         // A standard normal draw from (seed, index), clamped to ±2.5: Box-Muller on two hashed uniforms.
         private float Draw(int index)
         {

@@ -35,25 +35,22 @@ namespace BepInEx.Configuration
         // A second Bind of the same section and key returns the entry that the first made.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            if (!m_entries.TryGetValue(section + "\n" + key, out ConfigEntryBase e)) m_entries[section + "\n" + key] = e = new ConfigEntry<T>(section, key, defaultValue, configDescription);
+            if (!m_entries.TryGetValue(section + "\n" + key, out ConfigEntryBase e)) m_entries[section + "\n" + key] = e = new ConfigEntry<T>(defaultValue, configDescription);
             return (ConfigEntry<T>)e;
         }
     }
 
     public abstract class ConfigEntryBase
     {
-        public string Section { get; }
-        public string Key { get; }
         public ConfigDescription Description { get; }
-        protected ConfigEntryBase(string section, string key, ConfigDescription description) { Section = section; Key = key; Description = description; }
+        protected ConfigEntryBase(ConfigDescription description) { Description = description; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T m_value;
-        public T DefaultValue { get; }
         public event EventHandler SettingChanged;
-        internal ConfigEntry(string section, string key, T defaultValue, ConfigDescription description) : base(section, key, description) { DefaultValue = m_value = defaultValue; }
+        internal ConfigEntry(T defaultValue, ConfigDescription description) : base(description) { m_value = defaultValue; }
         // A value outside the acceptable range is clamped into it; a change fires SettingChanged.
         public T Value
         {

@@ -53,7 +53,6 @@ namespace UnityEngine
         public GameObject(string name) : this(name, true) { }
         internal GameObject(string name, bool active) { this.name = name; m_components.Add(new Transform { m_gameObject = this }); m_active = active; }
         public Transform transform => (Transform)m_components[0];
-        public bool activeSelf => m_active;
         // A prefab is built inactive; activating it calls each component's Awake once, in order.
         public void SetActive(bool value)
         {
@@ -86,7 +85,7 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
     }
 
-    public class Behaviour : Component { public bool enabled = true; }
+    public class Behaviour : Component { }
 
     public class MonoBehaviour : Behaviour { }
 
@@ -107,7 +106,7 @@ namespace UnityEngine
 
     public static class Screen { public static int width = 1920, height = 1080; }
 
-    public static class Debug { public static void Log(object message) => Console.WriteLine(message); }
+    public static class Debug { }
 
     // The game's own rolls, seeded, so a run repeats.
     public static class Random

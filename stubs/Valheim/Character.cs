@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, ForestMonsters, Undead, MountainMonsters, Boss }
+    public enum Faction { Players, ForestMonsters, Undead }
     private static readonly List<Character> s_characters = new List<Character>();
     public float m_walkSpeed = 2f, m_runSpeed = 6f, m_turnSpeed = 300f, m_flySlowSpeed = 5f;
     public Transform m_eye;

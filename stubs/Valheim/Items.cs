@@ -9,8 +9,8 @@ public class ItemDrop : MonoBehaviour
     public ItemData m_itemData = new ItemData();
     public class ItemData
     {
-        public enum ItemType { None, Consumable, OneHandedWeapon, Bow, Shield, TwoHandedWeapon, TwoHandedWeaponLeft }
-        public enum AiTarget { Enemy, FriendHurt, Friends }
+        public enum ItemType { Consumable, OneHandedWeapon, Bow, Shield, TwoHandedWeapon, TwoHandedWeaponLeft }
+        public enum AiTarget { Enemy, FriendHurt }
         public class SharedData
         {
             public string m_name = "";
@@ -42,7 +42,7 @@ public class Inventory
 
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile }
+    public enum AttackType { Horizontal, Projectile }
     public AttackType m_attackType;
     public string m_attackAnimation = "";
     public float m_damageMultiplier = 1f, m_speedFactor = .2f, m_attackRange = 1.5f, m_attackHeight = 1f, m_attackRayWidth = .3f;
@@ -94,7 +94,7 @@ public class Attack
             float ahead = Vector3.Dot(to, fwd), r = c.GetRadius(), foot = c.transform.position.y;
             if (c == m_character || c.IsDead() || !BaseAI.IsEnemy(m_character, c) || ahead < -r || ahead > m_attackRange + r
                 || (to - fwd * ahead).magnitude > m_attackRayWidth + r || y < foot - m_attackRayWidth || y > foot + c.GetHeight() + m_attackRayWidth) continue;
-            HitData hit = new HitData { m_damage = m_weapon.GetDamage(), m_point = c.transform.position, m_dir = fwd };
+            HitData hit = new HitData { m_damage = m_weapon.GetDamage(), m_dir = fwd };
             hit.m_damage.Modify(m_damageMultiplier); hit.SetAttacker(m_character);
             c.Damage(hit);
         }
@@ -113,7 +113,7 @@ public class HitData
         public void ApplyArmor(float ac) { float total = GetTotalDamage(); if (total > 0f) Modify(Mathf.Max(0f, total - ac) / total); }
     }
     public DamageTypes m_damage;
-    public Vector3 m_point, m_dir;
+    public Vector3 m_dir;
     private Character m_attacker;
     public Character GetAttacker() => m_attacker;
     public void SetAttacker(Character attacker) => m_attacker = attacker;

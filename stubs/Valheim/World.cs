@@ -26,18 +26,18 @@ public class ZDO
 
 public class ZNetView : MonoBehaviour
 {
-    public static long m_localPeer = 1L;
+    private const long LocalPeer = 1L;
     private static uint s_nextID;
     private ZDO m_zdo;
     private Dictionary<string, Action<long, object[]>> m_functions;
-    private void Awake() { m_zdo = new ZDO(new ZDOID(m_localPeer, ++s_nextID)); m_functions = new Dictionary<string, Action<long, object[]>>(); }
+    private void Awake() { m_zdo = new ZDO(new ZDOID(LocalPeer, ++s_nextID)); m_functions = new Dictionary<string, Action<long, object[]>>(); }
     private void OnDestroy() => m_zdo = null;
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => IsValid();
     public ZDO GetZDO() => m_zdo;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (sender, a) => f(sender, (T)a[0]);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = (sender, a) => f(sender, (T)a[0], (U)a[1]);
-    public void InvokeRPC(string method, params object[] parameters) { if (IsValid() && m_functions.TryGetValue(method, out var f)) f(m_localPeer, parameters); }
+    public void InvokeRPC(string method, params object[] parameters) { if (IsValid() && m_functions.TryGetValue(method, out var f)) f(LocalPeer, parameters); }
 }
 
 public class SpawnSystem : MonoBehaviour
@@ -72,7 +72,7 @@ public static class Utils
     public static string GetPrefabName(GameObject gameObject) { string n = gameObject.name; int i = n.IndexOf("(Clone)", StringComparison.Ordinal); return i >= 0 ? n.Substring(0, i) : n; }
 }
 
-public class Skills { public enum SkillType { None, Swords, Blocking } }
+public class Skills { public enum SkillType { Blocking } }
 
 public class GameCamera : MonoBehaviour { public static GameCamera instance; public float m_fov = 65f; }
 
