@@ -28,6 +28,12 @@ namespace WiresAI.Example
             d.m_itemType = ItemDrop.ItemData.ItemType.Shield; d.m_blockPower = blockPower; d.m_attack = null;
             return go;
         }
+        public static GameObject Drink()
+        {
+            GameObject go = Weapon("mead", 0f, 0f, 0f);
+            go.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+            return go;
+        }
         public static GameObject Creature(string name, Character.Faction faction, float health, float runSpeed, params GameObject[] weapons)
         {
             GameObject go = Body(name, weapons);

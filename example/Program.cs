@@ -12,8 +12,7 @@ GameObject loader = new GameObject("BepInEx_Manager");
 WiresAIPlugin plugin = loader.AddComponent<WiresAIPlugin>();
 if (Array.IndexOf(args, "verbose") >= 0) plugin.Config.Bind("Debug", "Verbose behaviour log", false, "").Value = true;
 
-GameObject sword = Prefabs.Weapon("sword", 30f, 2.2f, .8f, .8f, .35f), shield = Prefabs.Shield(25f), mead = Prefabs.Weapon("mead", 0f, 0f, 0f);
-mead.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+GameObject sword = Prefabs.Weapon("sword", 30f, 2.2f, .8f, .8f, .35f), shield = Prefabs.Shield(25f), mead = Prefabs.Drink();
 GameObject hero = Prefabs.Player(sword, shield, mead, mead, mead);
 hero.GetComponent<Player>().m_health = 1500f;
 Player player = UnityEngine.Object.Instantiate(hero, Vector3.zero, Quaternion.identity).GetComponent<Player>();
@@ -54,5 +53,4 @@ for (int frame = 1; frame * dt <= seconds && !player.IsDead(); frame++)
     HostLoop.Frame(dt);
 }
 foreach (Character c in creatures) Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0}: health {1:0}/{2:0}, {3}", c.name, Mathf.Max(0f, c.GetHealth()), c.GetMaxHealth(), c.IsDead() ? "dead" : "alive"));
-Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "Player: health {0:0}/{1:0}, {2}", Mathf.Max(0f, player.GetHealth()), player.GetMaxHealth(), player.IsDead() ? "dead" : "alive"));
 UnityEngine.Object.Destroy(loader);

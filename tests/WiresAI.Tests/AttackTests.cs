@@ -157,7 +157,7 @@ namespace WiresAI.Tests
         public void DrinkStaggerAndASwingWhileHeldOffAreOpenings()
         {
             Verbose();
-            GameObject mead = Prefabs.Weapon("mead", 0f, 0f, 0f); mead.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+            GameObject mead = Prefabs.Drink();
             GameObject prefab = Prefabs.Player(Prefabs.Weapon("sword", 30f, 2.2f, .8f, .8f, .35f), mead, mead, mead, mead, mead, mead); prefab.GetComponent<Player>().m_health = 1000f;
             Player hero = Spawn<Player>(prefab, 0f, 0f);
             Character[] pack = Pack(Biter(), 3);
