@@ -105,7 +105,9 @@ public class MonsterAI : BaseAI
     public float m_circleTargetInterval = 8f, m_circleTargetDuration = 3f, m_minAttackInterval = 1f;
     public float m_fleeIfLowHealth, m_fleeTimeSinceHurt = 20f, m_interceptTimeMin, m_interceptTimeMax = 1f;
     private Character m_targetCreature;
+#pragma warning disable CS0169   // the plugin clears it through reflection
     private StaticTarget m_targetStatic;
+#pragma warning restore CS0169
     private Vector3 m_lastKnownTargetPos;
     private bool m_beenAtLastPos;
     private float m_pauseTimer, m_interceptTime, m_timeSinceSensedTargetCreature, m_timeSinceAttacking, m_updateTargetTimer, m_updateWeaponTimer;
