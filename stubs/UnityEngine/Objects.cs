@@ -29,7 +29,8 @@ namespace UnityEngine
         public static void Destroy(Object obj)
         {
             if (Gone(obj)) return;
-            if (obj is GameObject go) { foreach (Component c in go.m_components.ToArray()) Destroy(c); go.m_destroyed = true; return; }
+            // The transform stays with its object, so a stale reference still reads its last place.
+            if (obj is GameObject go) { foreach (Component c in go.m_components.ToArray()) if (!(c is Transform)) Destroy(c); go.m_destroyed = true; return; }
             obj.m_destroyed = true;
             Component comp = (Component)obj;
             comp.m_gameObject.m_components.Remove(comp);
