@@ -40,14 +40,14 @@ namespace WiresAI.Example
             Humanoid h = go.AddComponent<Humanoid>();
             h.m_faction = faction; h.m_health = health; h.m_runSpeed = runSpeed; h.m_defaultItems = weapons;
             go.AddComponent<MonsterAI>();
-            Wake(go);
+            go.AddComponent<CharacterAnimEvent>();
             return go;
         }
         public static GameObject Player(params GameObject[] items)
         {
             GameObject go = Body("Player", items);
             Player p = go.AddComponent<Player>(); p.m_faction = Character.Faction.Players; p.m_defaultItems = items;
-            Wake(go);
+            go.AddComponent<CharacterAnimEvent>();
             return go;
         }
         private static GameObject Body(string name, GameObject[] items)
@@ -60,6 +60,5 @@ namespace WiresAI.Example
             go.AddComponent<Animator>().runtimeAnimatorController = set;
             return go;
         }
-        private static void Wake(GameObject go) { go.AddComponent<CharacterAnimEvent>(); }
     }
 }

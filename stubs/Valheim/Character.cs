@@ -177,7 +177,10 @@ public class Player : Humanoid
     {
         Player best = null;
         foreach (Character c in GetAllCharacters())
-            if (c is Player p && !p.IsDead() && Vector3.Distance(p.transform.position, point) < maxRange) { best = p; maxRange = Vector3.Distance(p.transform.position, point); }
+        {
+            float d = Vector3.Distance(c.transform.position, point);
+            if (c is Player p && !p.IsDead() && d < maxRange) { best = p; maxRange = d; }
+        }
         return best;
     }
     // A roll of 2 m along the dodge direction.
