@@ -1285,7 +1285,8 @@ namespace WiresAI
             // A hit may switch the target to the attacker.
             if (incomingDamage > 0f && p != null && candidate != null && candidate != Target(ai) && BaseAI.IsEnemy(c, candidate))
                 if (Roll(p, ++b.Decisions) < p.Retaliation) Target(ai) = candidate;
-            Character target = candidate != null && BaseAI.IsEnemy(c, candidate) ? candidate : Target(ai);
+            // A hit is planned against the attacker only when it is now the target, or there is none.
+            Character target = candidate != null && BaseAI.IsEnemy(c, candidate) && (incomingDamage <= 0f || Target(ai) == null) ? candidate : Target(ai);
             if (target == null || target.IsDead() || !BaseAI.IsEnemy(c, target)) { Restore(ai, b); return; }
             float t = Time.time;
             UpdateOverpower(b, c, target);
@@ -1657,8 +1658,9 @@ namespace WiresAI
             {
                 if (hit == null || !(hit.GetAttacker() is Humanoid h) || h.IsPlayer() || h == __instance || !(h.GetBaseAI() is MonsterAI ai)
                     || !ChainStates.TryGetValue(ai, out ChainState s) || !s.Swinging) return;
-                // Only a hit on an enemy counts as landing. Friendly fire does not teach the move.
-                if (ai.IsEnemy(__instance)) s.Landed = true;
+                // Only a hit on an enemy counts as landing, and a blocked one is a miss (LearnMiss).
+                // Friendly fire does not teach the move.
+                if (ai.IsEnemy(__instance) && !__instance.IsBlocking()) s.Landed = true;
             }
         }
         [HarmonyPatch(typeof(Attack), "Stop")]

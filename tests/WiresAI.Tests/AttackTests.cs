@@ -41,6 +41,14 @@ namespace WiresAI.Tests
             Assert.True(Brain(wolf).Field<float>("Rage").Value > 0f);
             Assert.Contains("[WAI reaction] id=1:12 incomingDamage=30.0 ", Log);
             Assert.Contains(Log.Split('\n'), l => l.Contains("[WAI behavior] id=1:12 ") && l.Contains(" reason=hurt-by-enemy "));
+            skeleton.SetHealth(.5f * skeleton.GetMaxHealth());
+            NextId(10);   // Retaliation below 0: never turns on its attacker
+            Character loyal = Spawn<Character>(Biter(), 0f, 3.5f, 180f);
+            HostLoop.Frame(.05f);
+            Hit(loyal, hero, 30f);
+            Assert.Same(skeleton, Field(loyal.GetComponent<MonsterAI>(), "m_targetCreature").GetValue());
+            // It replans against its own target, the wounded skeleton, not against the hero.
+            Assert.Contains(Log.Split('\n'), l => l.Contains("[WAI behavior] id=1:10 ") && l.Contains(" reason=hurt-by-enemy ") && l.Contains(" targetHP=50 % "));
         }
 
         [Fact]
@@ -148,9 +156,11 @@ namespace WiresAI.Tests
             for (int i = 0; i < 6; i++) { hero.Dodge(i % 2 == 0 ? Vector3.right : -Vector3.right); HostLoop.Frame(.05f); }
             Assert.Contains("id=1:2 ", Log.Split('\n').First(l => l.Contains("reason=roll-punish")));
             hero.m_blocking = true;
-            Run(6f);
+            float before = Chain(wolf).Weight("bite");
+            for (int i = 0; i < 200 && Brain(wolf).Field<int>("SeenParries").Value == 0; i++) HostLoop.Frame(.05f);
             Assert.True(Brain(wolf).Field<int>("SeenParries").Value > 0);
-            Assert.True(Chain(wolf).Weight("bite") < 1f);
+            // A blocked bite is learned as a miss (× 0.8), and the parry takes it down harder (× 0.716).
+            Assert.Equal(before * .8f * .7155f, Chain(wolf).Weight("bite"), 3);
         }
 
         [Fact]
