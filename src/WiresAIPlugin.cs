@@ -263,8 +263,8 @@ namespace WiresAI
             // Cross(up, toward) points to the right of toward in Unity's axes: right 40 %, left 40
             // %, straight back 20 %.
             Vector3 dir = r < .4f ? Vector3.Cross(Vector3.up, toward) : r < .8f ? -Vector3.Cross(Vector3.up, toward) : -toward;
-            // The step lasts 0.12 to 0.3 s (WeightMin is 0.3).
-            float run = Mathf.Lerp(.12f, WeightMin, Roll(p, ++b.Decisions));
+            // The step lasts 0.12 to 0.3 s.
+            float run = Mathf.Lerp(.12f, .3f, Roll(p, ++b.Decisions));
             s.StepDir = dir.sqrMagnitude > .0001f ? dir.normalized : Vector3.zero;
             s.StepUntil = Time.time + run; s.StepRun = false;
             // The counter rises only when Stepping flips from false, matching the single decrement
@@ -366,7 +366,7 @@ namespace WiresAI
         private bool TryHide(MonsterAI ai, Behavior b, Individual p, Character target)
         {
             if (p.Ranged || b.Maneuver != Move.None || b.Character.InAttack() || !ReallyCleverOrRoll(p, b)) return false;   // a ranged attack already solves unreachable, and most do not think of hiding
-            Vector3 pos = b.Character.transform.position, eye = target.m_eye != null ? target.m_eye.position : target.transform.position + Vector3.up * AboveReach;   // where the target looks from
+            Vector3 pos = b.Character.transform.position, eye = target.m_eye != null ? target.m_eye.position : target.transform.position + Vector3.up * 1.6f;   // where the target looks from
             float range = 2f * ai.m_randomMoveRange, bearing = 360f * Roll(p, ++b.Decisions);
             int mask = ViewBlockMask();
             for (int i = 0; i < 8; i++)   // the first bearing where sight is blocked and a path exists
@@ -495,9 +495,8 @@ namespace WiresAI
             else
             {
                 // PushNext is used once and cleared.
-                if (b.PushNext) { groupEvidence += WeightMin; b.PushNext = false; }
-                // Here 0.3 × SmartChance, reusing WeightMin as the number.
-                if (now - b.StaggeredAt < 3f) groupEvidence -= WeightMin * SmartChance(p);   // thinking about it, not charging instantly
+                if (b.PushNext) { groupEvidence += .3f; b.PushNext = false; }
+                if (now - b.StaggeredAt < 3f) groupEvidence -= .3f * SmartChance(p);   // thinking about it, not charging instantly
                 float commitThreshold = Mathf.Clamp01(groupEvidence
                     + .46f              + .26f * aggression        + .14f * courage          + .2f * confidence
                     + .13f * targetLoss + .14f * groupEffect      + .2f * b.Rage
@@ -644,7 +643,7 @@ namespace WiresAI
         /// 0.5, aggression 0.4 and 2 stars give 0.5 + 0.2 + 0.6 = 1.3.
         /// </summary>
         private static float LeaderScore(Individual p)
-        { return p == null ? -9f : p.Courage + .5f * p.Aggression + WeightMin * p.Stars; }   // experience counts
+        { return p == null ? -9f : p.Courage + .5f * p.Aggression + .3f * p.Stars; }   // experience counts
         // Leader score of a creature, or NaN when it is not known.
         public static float PackLeaderScore(Character c)
         { return Instance == null || !Instance.Active || !Instance._groups.Value || c == null || !Phys.TryGetValue(c, out Physical p) || p.Individual == null ? float.NaN : LeaderScore(p.Individual); }
@@ -927,7 +926,7 @@ namespace WiresAI
             float pressure = Pressure(p, b) * Instance._behaviour.Value, time = done.m_shared.m_aiAttackInterval;
             // Worked example: interval 3 s at pressure 0.5 brings the next attack 3 × 0.6 = 1.8 s
             // forward.
-            done.m_lastAttackTime -= time * (WeightMin + .6f * Mathf.Clamp01(pressure));   // pressure brings the next attack forward
+            done.m_lastAttackTime -= time * (.3f + .6f * Mathf.Clamp01(pressure));   // pressure brings the next attack forward
         }
         // Swing early when the target will walk into reach during the wind-up.
         private static void Anticipate(MonsterAI ai, Behavior b)
@@ -1078,7 +1077,7 @@ namespace WiresAI
             for (int i = 0; i < sc.Actors.Count; i++) { Character x = sc.Actors[i]; if (x == null || x == c || !x.InAttack() || x.IsDead() || !(x.GetBaseAI() is MonsterAI o) || Target(o) != target || GroupOf(x) != g) continue; pressing++; }
             // Two at once by default. One more when group aggression is above 0.3. One fewer for
             // wits above 0.65 or nerve below 0.3. Never fewer than one.
-            int allowed = Mathf.Max(1, 2 + (GroupAggression(p, b) > WeightMin ? 1 : 0) - (Wits(p) > .65f ? 1 : 0) - (Nerve(p, b) < WeightMin ? 1 : 0));
+            int allowed = Mathf.Max(1, 2 + (GroupAggression(p, b) > .3f ? 1 : 0) - (Wits(p) > .65f ? 1 : 0) - (Nerve(p, b) < .3f ? 1 : 0));
             b.TurnOk = pressing < allowed; return b.TurnOk;
         }
         // A creature whose turn it is not waits just out of reach.
@@ -1363,7 +1362,7 @@ namespace WiresAI
                 // Pressure builds when it has not hit anyone for a while.
                 float breather = Mathf.Clamp01((t - Mathf.Max(b.LastPlayerHit, b.EncounterStart) - 15f) / 30f);
                 // More foes push it harder.
-                float lead = Mathf.Pow(wounded, 1.35f) + .11f * b.Confidence + WeightMin * Mathf.Clamp01((enemies - 1f) / 3f) + .35f * breather;
+                float lead = Mathf.Pow(wounded, 1.35f) + .11f * b.Confidence + .3f * Mathf.Clamp01((enemies - 1f) / 3f) + .35f * breather;
                 // A single hit of 8 % of max health or more triggers the breather.
                 if (incomingDamage >= .08f * c.GetMaxHealth()) b.BreatherUntil = t + 2.5f;   // took a real hit: a breather of its own
                 if (t < b.BreatherUntil) lead *= .35f;
@@ -1392,7 +1391,7 @@ namespace WiresAI
                 // Divides, so a faster tempo shortens the gap. For example, 2 s over 1.25 gives
                 // 1.6 s.
                 attack /= Mathf.Clamp(maneuver + .16f * drive + .14f * b.Confidence + .09f * (1f - target.GetHealthPercentage()), .55f, 1.45f);
-                interval *= Mathf.Clamp(1f + .42f * drive + .18f * effectiveEvidence, .55f, AboveReach);
+                interval *= Mathf.Clamp(1f + .42f * drive + .18f * effectiveEvidence, .55f, 1.6f);
                 dur *= Mathf.Clamp(1f - .33f * drive + .12f * tactics, .58f, 1.55f);
             }
             // Written on every Refresh, which undoes any temporary change such as OnOpening's
@@ -1421,7 +1420,7 @@ namespace WiresAI
                         if (!KeepsCircling(me) && b.Action != Posture.Probe && b.Action != Posture.Hesitate && _behaviour.Value > .0f) ai.m_circleTargetInterval = 0f;
                         // A pause that has run long may be cut short.
                         else if (b.Action != Posture.Hesitate && PauseTimer(ai) > ai.m_circleTargetInterval + .5f * ai.m_circleTargetDuration
-                                 && Roll(me, ++b.Decisions) < WeightMin + .4f * Mathf.Clamp01(me.Aggression + .5f)) PauseTimer(ai) = 0f;
+                                 && Roll(me, ++b.Decisions) < .3f + .4f * Mathf.Clamp01(me.Aggression + .5f)) PauseTimer(ai) = 0f;
                     }
                     ItemDrop.ItemData ready = b.Action != Posture.Retreat ? ReadyAttack(ai, b, false) : null;
                     bool hadAttack = ready != null;
