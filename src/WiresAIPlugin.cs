@@ -264,13 +264,13 @@ namespace WiresAI
             // %, straight back 20 %.
             Vector3 dir = r < .4f ? Vector3.Cross(Vector3.up, toward) : r < .8f ? -Vector3.Cross(Vector3.up, toward) : -toward;
             // The step lasts 0.12 to 0.3 s.
-            float run = Mathf.Lerp(.12f, .3f, Roll(p, ++b.Decisions));
+            float stepTime = Mathf.Lerp(.12f, .3f, Roll(p, ++b.Decisions));
             s.StepDir = dir.sqrMagnitude > .0001f ? dir.normalized : Vector3.zero;
-            s.StepUntil = Time.time + run; s.StepRun = false;
+            s.StepUntil = Time.time + stepTime; s.StepRun = false;
             // The counter rises only when Stepping flips from false, matching the single decrement
             // at the end.
             if (!s.Stepping && s.StepDir != Vector3.zero) { s.Stepping = true; _stepping++; }
-            b.HoldUntil = Time.time + run; b.HoldIsFeint = true; b.DelayDecided = true;
+            b.HoldUntil = Time.time + stepTime; b.HoldIsFeint = true; b.DelayDecided = true;
         }
         // No chain: bring the next attack forward, or set up a run-up.
         private void NoChain(MonsterAI ai, Behavior b, Individual p, Character target, ItemDrop.ItemData done)
@@ -503,10 +503,10 @@ namespace WiresAI
                     - .08f * fear       + .18f * b.Overpower);
                 float timidity = Mathf.Clamp01(.33f + .22f * p.Tactics - .1f * aggression + .08f * good);
                 // Rescales the part of the roll above flee back onto 0..1.
-                float threat = (roll - flee) / Mathf.Max(.001f, 1f - flee);
+                float rescaled = (roll - flee) / Mathf.Max(.001f, 1f - flee);
                 // Worked example for a neutral creature: commit below 0.46, probe up to 0.46 +
                 // 0.33 × 0.54 ≈ 0.64, else hesitate. That is about 46 / 18 / 36 %.
-                pick = threat < commitThreshold ? Posture.Commit : threat < commitThreshold + timidity * (1f - commitThreshold) ? Posture.Probe : Posture.Hesitate;
+                pick = rescaled < commitThreshold ? Posture.Commit : rescaled < commitThreshold + timidity * (1f - commitThreshold) ? Posture.Probe : Posture.Hesitate;
             }
             SetPosture(ai, b, p, pick, now, b.DecisionReason ?? "target-refresh", drive, flee, confidence, hp, targetLoss);
             b.DecisionReason = null;
@@ -656,8 +656,8 @@ namespace WiresAI
             {
                 Character near = all[i];
                 if (near == null || near == c || near.IsDead() || near.IsTamed() || (near.transform.position - at).sqrMagnitude > ScanRadiusSq) continue;
-                if (!(near.GetBaseAI() is MonsterAI near_ai) || GroupOf(near) != g) continue;
-                near_ai.Alert();
+                if (!(near.GetBaseAI() is MonsterAI nearAI) || GroupOf(near) != g) continue;
+                nearAI.Alert();
             }
         }
         // A regrouping creature flees from the point mirrored across itself from its ally, so it runs toward the ally.
@@ -1156,7 +1156,7 @@ namespace WiresAI
         {
             long t0 = _debug.Value ? Stopwatch.GetTimestamp() : 0L;
             if (!Active || c == null || c is Player || c.GetBaseAI() == null) return;
-            bool shadowSlime = c.gameObject.name.IndexOf("Kvastur", StringComparison.OrdinalIgnoreCase) >= 0 || c.gameObject.name.IndexOf("_Hildir", StringComparison.OrdinalIgnoreCase) >= 0;
+            bool named = c.gameObject.name.IndexOf("Kvastur", StringComparison.OrdinalIgnoreCase) >= 0 || c.gameObject.name.IndexOf("_Hildir", StringComparison.OrdinalIgnoreCase) >= 0;
             if (c.gameObject.name.IndexOf("mistile", StringComparison.OrdinalIgnoreCase) >= 0) return;
             ZNetView v = c.GetComponent<ZNetView>(); if (v == null || !v.IsValid() || v.GetZDO() == null) return;
             TagGroup(v);
@@ -1170,7 +1170,7 @@ namespace WiresAI
             if (stored == 0 && v.IsOwner()) zdo.Set(SeedKey, unchecked((int)seed));   // owner stamps it; every client reads the same value
             // Bosses and Kvastur/_Hildir get an unseeded individual, and only when they run a
             // MonsterAI. Everyone else gets a seeded one that also carries its star count.
-            Individual p = (boss || shadowSlime)
+            Individual p = (boss || named)
                 ? (boss ? _bosses.Value : _individuals.Value) && c.GetBaseAI() is MonsterAI ? new Individual(SpeciesOf(c), IsRanged(c), IsCaster(c), boss) : null
                 : _individuals.Value ? new Individual(seed, SpeciesOf(c), Mathf.Max(0, c.GetLevel() - 1), IsRanged(c), IsCaster(c)) : null;   // bosses and named characters keep their vanilla body
             var ph = new Physical(c, p, boss);
@@ -1349,7 +1349,7 @@ namespace WiresAI
             float evidence = allies == 1 && enemies == 1 ? 0f : (float)Math.Tanh((advantage - enemyPower) / Mathf.Max(1f, advantage + enemyPower));
             // Start every decision from the configured vanilla timings, so a quick vanilla creature stays quick.
             float drive = 0f, interval = b.CircleInterval, dur = b.CircleDuration, attack = b.AttackInterval;
-            int boss_phase = -1;
+            int bossPhase = -1;
             b.Leader = leaderCandidate; b.PackCourage = memberCount > 0 ? groupCourage / memberCount : 0f; b.PackAggression = memberCount > 0 ? groupAggression / memberCount : 0f; b.Mates = memberCount;
             if (b.MatesNearTarget > 0) b.MatesCentroid = matesAt / b.MatesNearTarget;
             if (c.IsBoss())
@@ -1358,21 +1358,21 @@ namespace WiresAI
                 // Phase by how wounded the boss is.
                 float wounded = Mathf.Clamp01(1f - c.GetHealthPercentage());
                 // Phases start at 25, 50, 75 and 90 % wounded.
-                boss_phase = wounded >= .9f ? 4 : wounded >= .75f ? 3 : wounded >= .5f ? 2 : wounded >= .25f ? 1 : 0;
+                bossPhase = wounded >= .9f ? 4 : wounded >= .75f ? 3 : wounded >= .5f ? 2 : wounded >= .25f ? 1 : 0;
                 // Pressure builds when it has not hit anyone for a while.
                 float breather = Mathf.Clamp01((t - Mathf.Max(b.LastPlayerHit, b.EncounterStart) - 15f) / 30f);
                 // More foes push it harder.
-                float lead = Mathf.Pow(wounded, 1.35f) + .11f * b.Confidence + .3f * Mathf.Clamp01((enemies - 1f) / 3f) + .35f * breather;
+                float escalation = Mathf.Pow(wounded, 1.35f) + .11f * b.Confidence + .3f * Mathf.Clamp01((enemies - 1f) / 3f) + .35f * breather;
                 // A single hit of 8 % of max health or more triggers the breather.
                 if (incomingDamage >= .08f * c.GetMaxHealth()) b.BreatherUntil = t + 2.5f;   // took a real hit: a breather of its own
-                if (t < b.BreatherUntil) lead *= .35f;
-                lead = Mathf.Max(0f, lead - .15f * b.Fear) * _behaviour.Value;
-                b.Escalation = Mathf.Clamp01(lead);
-                // Worked example: lead 0.5 makes the circling interval ×1.475, its duration ×0.66
+                if (t < b.BreatherUntil) escalation *= .35f;
+                escalation = Mathf.Max(0f, escalation - .15f * b.Fear) * _behaviour.Value;
+                b.Escalation = Mathf.Clamp01(escalation);
+                // Worked example: escalation 0.5 makes the circling interval ×1.475, its duration ×0.66
                 // and the attack interval ×0.8.
-                interval *= 1f + .95f * lead; dur *= Mathf.Max(.2f, 1f - .68f * lead); attack *= Mathf.Max(.55f, 1f - .4f * lead);
-                float lament = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.85f, .9f, wounded));   // the last stretch: circling comes less often and shorter
-                interval *= 1f + .5f * lament; dur *= 1f - .75f * lament;
+                interval *= 1f + .95f * escalation; dur *= Mathf.Max(.2f, 1f - .68f * escalation); attack *= Mathf.Max(.55f, 1f - .4f * escalation);
+                float lastStretch = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.85f, .9f, wounded));   // the last stretch: circling comes less often and shorter
+                interval *= 1f + .5f * lastStretch; dur *= 1f - .75f * lastStretch;
             }
             else
             {
@@ -1384,13 +1384,13 @@ namespace WiresAI
                 float provoked = b.Rage * (.55f + .45f * Mathf.Max(0f, retaliation + .5f)), frightened = b.Fear * fearSense * (1f - .25f * courage);
                 drive = .52f * agg + .24f * tactics + 0.5f * effectiveEvidence + .35f * provoked - .15f * frightened;
                 if (leaderCandidate != c && leaderCandidate != null) drive += .12f * Mathf.Min(1f, species);   // following a leader
-                Vector3 herVelocity = Moving(target); herVelocity.y = 0; Vector3 bearingToMe = target.transform.position - c.transform.position; bearingToMe.y = 0;
-                if (Vector3.Dot(herVelocity, bearingToMe.normalized) > 2f) { drive += .15f + .15f * Mathf.Clamp01(agg + .5f); b.Fear *= .85f; if (incomingDamage > 0f) { drive += .25f; b.PushNext = true; } }   // the target is getting away: press harder
+                Vector3 targetVelocity = Moving(target); targetVelocity.y = 0; Vector3 toTarget = target.transform.position - c.transform.position; toTarget.y = 0;
+                if (Vector3.Dot(targetVelocity, toTarget.normalized) > 2f) { drive += .15f + .15f * Mathf.Clamp01(agg + .5f); b.Fear *= .85f; if (incomingDamage > 0f) { drive += .25f; b.PushNext = true; } }   // the target is getting away: press harder
                 drive *= _behaviour.Value;
-                float maneuver = p0 == null ? 1f : p0.Axis[2];   // the individual's attack tempo
+                float tempo = p0 == null ? 1f : p0.Axis[2];   // the individual's attack tempo
                 // Divides, so a faster tempo shortens the gap. For example, 2 s over 1.25 gives
                 // 1.6 s.
-                attack /= Mathf.Clamp(maneuver + .16f * drive + .14f * b.Confidence + .09f * (1f - target.GetHealthPercentage()), .55f, 1.45f);
+                attack /= Mathf.Clamp(tempo + .16f * drive + .14f * b.Confidence + .09f * (1f - target.GetHealthPercentage()), .55f, 1.45f);
                 interval *= Mathf.Clamp(1f + .42f * drive + .18f * effectiveEvidence, .55f, 1.6f);
                 dur *= Mathf.Clamp(1f - .33f * drive + .12f * tactics, .58f, 1.55f);
             }
@@ -1429,9 +1429,9 @@ namespace WiresAI
                     if (!hadAttack && t >= b.NextTactics && !TryRunUp(ai, b, me, target, t)) { b.NextTactics = t + 2f; ChooseManeuver(ai, b, target, me, t); TryFront(ai, b, me, target); }   // a fresh plan at most every two seconds
                 }
             }
-            if (Instance._verbose.Value) { if (!b.HasEncounter || boss_phase != b.Phase || (allies != b.Allies || enemies != b.Enemies) && t - b.LastLogTime > 8f) { Logger.LogInfo(string.Format(CultureInfo.InvariantCulture, "[WAI encounter] {0} id={1} target={2} allies={3} adversaries={4} powerBalance={5:+0.00;-0.00;0} hp={6:0%} bossPhase={7} attackDelay={8:0.000}s (vanilla={9:0.000}) circle={10:0.000}/{11:0.000} rage={12:0.00} fear={13:0.00}",
-                b.Character.name, v.GetZDO().m_uid, target.name, allies, enemies, evidence, b.Character.GetHealthPercentage(), boss_phase, ai.m_minAttackInterval, b.AttackInterval, ai.m_circleTargetInterval, ai.m_circleTargetDuration, b.Rage, b.Fear)); b.LastLogTime = t; } }
-            b.HasEncounter = true; b.Allies = allies; b.Enemies = enemies; b.Phase = boss_phase;
+            if (Instance._verbose.Value) { if (!b.HasEncounter || bossPhase != b.Phase || (allies != b.Allies || enemies != b.Enemies) && t - b.LastLogTime > 8f) { Logger.LogInfo(string.Format(CultureInfo.InvariantCulture, "[WAI encounter] {0} id={1} target={2} allies={3} adversaries={4} powerBalance={5:+0.00;-0.00;0} hp={6:0%} bossPhase={7} attackDelay={8:0.000}s (vanilla={9:0.000}) circle={10:0.000}/{11:0.000} rage={12:0.00} fear={13:0.00}",
+                b.Character.name, v.GetZDO().m_uid, target.name, allies, enemies, evidence, b.Character.GetHealthPercentage(), bossPhase, ai.m_minAttackInterval, b.AttackInterval, ai.m_circleTargetInterval, ai.m_circleTargetDuration, b.Rage, b.Fear)); b.LastLogTime = t; } }
+            b.HasEncounter = true; b.Allies = allies; b.Enemies = enemies; b.Phase = bossPhase;
         }
         // Nearby creatures of the dead one's faction react to the loss; losing the leader hits harder.
         internal void OnAllyDeath(Character dead)
@@ -1482,21 +1482,21 @@ namespace WiresAI
         private static void UpdateOverpower(Behavior b, Character self, Character target)
         {
             float o = 0f; b.BreaksBlock = false;
-            bool wb = HitDamage(self, out HitData.DamageTypes dmg);
-            if (wb && HitDamage(target, out HitData.DamageTypes theirs))   // time to win: my damage against their health, theirs against mine
+            bool armed = HitDamage(self, out HitData.DamageTypes dmg);
+            if (armed && HitDamage(target, out HitData.DamageTypes theirs))   // time to win: my damage against their health, theirs against mine
             {
                 // Both totals are positive whenever HitDamage returned true, so neither divides by
                 // zero.
-                float tm = Mathf.Max(1, target.GetHealth()) / dmg.GetTotalDamage();
-                float hm = Mathf.Max(1, self.GetHealth()) / theirs.GetTotalDamage();
+                float hitsToWin = Mathf.Max(1, target.GetHealth()) / dmg.GetTotalDamage();
+                float hitsToLose = Mathf.Max(1, self.GetHealth()) / theirs.GetTotalDamage();
                 // Only an advantage counts. For example, 4 hits to win against 8 to lose gives ln
                 // 2 / 1.5 → tanh ≈ 0.43 × 0.55 ≈ 0.24.
-                o += Mathf.Max(0f, .55f * (float)Math.Tanh(Mathf.Log(hm / tm) / 1.5f));
+                o += Mathf.Max(0f, .55f * (float)Math.Tanh(Mathf.Log(hitsToLose / hitsToWin) / 1.5f));
             }
             // Twice the body radius adds +0.125, half of it -0.125. The cap is ±0.25.
             o += .25f * Mathf.Clamp(Mathf.Log(Mathf.Max(.05f, BodyRadius(self)) / Mathf.Max(.05f, BodyRadius(target)), 2f) / 2f, -1f, 1f);   // body size
             float power = BlockPower(target);
-            if (wb && power > 0f && target.m_staggerDamageFactor > 0f)   // does a hit on the block stagger it
+            if (armed && power > 0f && target.m_staggerDamageFactor > 0f)   // does a hit on the block stagger it
             {
                 HitData.DamageTypes d = dmg; d.ApplyArmor(power);
                 // A hit that gets through the block armour and reaches the stagger limit counts as
