@@ -1280,17 +1280,16 @@ namespace WiresAI
             if (b.Maneuver != Move.None && now >= b.ManeuverUntil) StopManeuver(b);
             if (b.Retreating && now >= b.RetreatUntil) CompleteRetreat(ai);
             if (!c.IsBoss() && Phys.TryGetValue(c, out Physical ph)) ApplyHealth(c, ph, v);
-            Individual p = Phys.TryGetValue(c, out Physical l) ? l.Individual : null;
+            Individual p = Phys.TryGetValue(c, out Physical mine) ? mine.Individual : null;
             // A hit may switch the target to the attacker.
             if (incomingDamage > 0f && p != null && candidate != null && candidate != Target(ai) && BaseAI.IsEnemy(c, candidate))
                 if (Roll(p, ++b.Decisions) < p.Retaliation) Target(ai) = candidate;
             // A hit is planned against the attacker only when it is now the target, or there is none.
             Character target = candidate != null && BaseAI.IsEnemy(c, candidate) && (incomingDamage <= 0f || Target(ai) == null) ? candidate : Target(ai);
             if (target == null || target.IsDead() || !BaseAI.IsEnemy(c, target)) { Restore(ai, b); return; }
-            float t = Time.time;
             UpdateOverpower(b, c, target);
-            b.Decay(t);
-            if (!b.HasEncounter) b.EncounterStart = t;
+            b.Decay(now);
+            if (!b.HasEncounter) b.EncounterStart = now;
             // This counts Refresh calls seen while the target blocks, not separate blocks.
             if (target.IsBlocking()) b.SeenBlocks++;
             if (incomingDamage > 0f && !c.IsBoss())
@@ -1360,12 +1359,12 @@ namespace WiresAI
                 // Phases start at 25, 50, 75 and 90 % wounded.
                 bossPhase = wounded >= .9f ? 4 : wounded >= .75f ? 3 : wounded >= .5f ? 2 : wounded >= .25f ? 1 : 0;
                 // Pressure builds when it has not hit anyone for a while.
-                float breather = Mathf.Clamp01((t - Mathf.Max(b.LastPlayerHit, b.EncounterStart) - 15f) / 30f);
+                float breather = Mathf.Clamp01((now - Mathf.Max(b.LastPlayerHit, b.EncounterStart) - 15f) / 30f);
                 // More foes push it harder.
                 float escalation = Mathf.Pow(wounded, 1.35f) + .11f * b.Confidence + .3f * Mathf.Clamp01((enemies - 1f) / 3f) + .35f * breather;
                 // A single hit of 8 % of max health or more triggers the breather.
-                if (incomingDamage >= .08f * c.GetMaxHealth()) b.BreatherUntil = t + 2.5f;   // took a real hit: a breather of its own
-                if (t < b.BreatherUntil) escalation *= .35f;
+                if (incomingDamage >= .08f * c.GetMaxHealth()) b.BreatherUntil = now + 2.5f;   // took a real hit: a breather of its own
+                if (now < b.BreatherUntil) escalation *= .35f;
                 escalation = Mathf.Max(0f, escalation - .15f * b.Fear) * _behaviour.Value;
                 b.Escalation = Mathf.Clamp01(escalation);
                 // Worked example: escalation 0.5 makes the circling interval ×1.475, its duration ×0.66
@@ -1376,9 +1375,7 @@ namespace WiresAI
             }
             else
             {
-                Individual p0 = null;
-                if (Phys.TryGetValue(c, out Physical boss0)) p0 = boss0.Individual;
-                float agg = p0?.Aggression ?? 0f, courage = p0?.Courage ?? 0f, tactics = p0?.Tactics ?? 0f, retaliation = p0?.Retaliation ?? 0f, cohesion = p0?.Cohesion ?? 0f, species = p0 != null ? p0.SpeciesGroupFactor : 1f, fearSense = p0 != null ? p0.FearSensitivity : 1f;
+                float agg = p?.Aggression ?? 0f, courage = p?.Courage ?? 0f, tactics = p?.Tactics ?? 0f, retaliation = p?.Retaliation ?? 0f, cohesion = p?.Cohesion ?? 0f, species = p != null ? p.SpeciesGroupFactor : 1f, fearSense = p != null ? p.FearSensitivity : 1f;
                 // Cohesion -1..1 weights the evidence at 0.53..0.97 before the species factor.
                 float effectiveEvidence = Mathf.Clamp(evidence * (.75f + .22f * cohesion) * species, -1f, 1f);
                 float provoked = b.Rage * (.55f + .45f * Mathf.Max(0f, retaliation + .5f)), frightened = b.Fear * fearSense * (1f - .25f * courage);
@@ -1387,7 +1384,7 @@ namespace WiresAI
                 Vector3 targetVelocity = Moving(target); targetVelocity.y = 0; Vector3 toTarget = target.transform.position - c.transform.position; toTarget.y = 0;
                 if (Vector3.Dot(targetVelocity, toTarget.normalized) > 2f) { drive += .15f + .15f * Mathf.Clamp01(agg + .5f); b.Fear *= .85f; if (incomingDamage > 0f) { drive += .25f; b.PushNext = true; } }   // the target is getting away: press harder
                 drive *= _behaviour.Value;
-                float tempo = p0 == null ? 1f : p0.Axis[2];   // the individual's attack tempo
+                float tempo = p == null ? 1f : p.Axis[2];   // the individual's attack tempo
                 // Divides, so a faster tempo shortens the gap. For example, 2 s over 1.25 gives
                 // 1.6 s.
                 attack /= Mathf.Clamp(tempo + .16f * drive + .14f * b.Confidence + .09f * (1f - target.GetHealthPercentage()), .55f, 1.45f);
@@ -1400,37 +1397,36 @@ namespace WiresAI
             // While a maneuver runs, the circle fields hold its duration, and StopManeuver puts
             // back the values saved at its start, so Refresh must not write them.
             if (b.Maneuver == Move.None) { ai.m_circleTargetInterval = Mathf.Max(0f, interval); ai.m_circleTargetDuration = Mathf.Max(0f, dur); }
-            if (Phys.TryGetValue(c, out Physical me_) && me_.Individual != null) b.CirclePreTurn = Roll(me_.Individual, ++b.Decisions) < SmartChance(me_.Individual);
-            if (c.IsBoss() && Phys.TryGetValue(c, out Physical phys) && phys.Individual != null)
+            if (p != null) b.CirclePreTurn = Roll(p, ++b.Decisions) < SmartChance(p);
+            if (c.IsBoss() && p != null)
             {
                 if (!c.IsFlying() && !ai.m_randomFly && !ai.m_serpentMovement)
-                { if (b.Escalation > .5f && b.Maneuver == Move.None) ai.m_circleTargetInterval = 0f; ChooseManeuver(ai, b, target, phys.Individual, t); if (b.Escalation > .5f) TryFront(ai, b, phys.Individual, target); }
+                { if (b.Escalation > .5f && b.Maneuver == Move.None) ai.m_circleTargetInterval = 0f; ChooseManeuver(ai, b, target, p, now); if (b.Escalation > .5f) TryFront(ai, b, p, target); }
             }
-            else if (!c.IsBoss() && Phys.TryGetValue(c, out Physical m2) && m2.Individual != null)
+            else if (!c.IsBoss() && p != null)
             {
                 // Named (Fixed) minds act even when individuals are switched off.
-                if (m2.Individual.Fixed || _individuals.Value)
+                if (p.Fixed || _individuals.Value)
                 {
-                    ChoosePosture(ai, b, target, m2.Individual, drive, Mathf.Clamp(evidence, -1f, 1f), t);
-                    Individual me = m2.Individual;
-                    Search(ai, b, me, target); StuckCheck(ai, b, me, target, t);
+                    ChoosePosture(ai, b, target, p, drive, Mathf.Clamp(evidence, -1f, 1f), now);
+                    Search(ai, b, p, target); StuckCheck(ai, b, p, target, now);
                     if (b.Maneuver == Move.None)
                     {
                         ApplyPosture(ai, b);
-                        if (!KeepsCircling(me) && b.Action != Posture.Probe && b.Action != Posture.Hesitate && _behaviour.Value > .0f) ai.m_circleTargetInterval = 0f;
+                        if (!KeepsCircling(p) && b.Action != Posture.Probe && b.Action != Posture.Hesitate && _behaviour.Value > .0f) ai.m_circleTargetInterval = 0f;
                         // A pause that has run long may be cut short.
                         else if (b.Action != Posture.Hesitate && PauseTimer(ai) > ai.m_circleTargetInterval + .5f * ai.m_circleTargetDuration
-                                 && Roll(me, ++b.Decisions) < .3f + .4f * Mathf.Clamp01(me.Aggression + .5f)) PauseTimer(ai) = 0f;
+                                 && Roll(p, ++b.Decisions) < .3f + .4f * Mathf.Clamp01(p.Aggression + .5f)) PauseTimer(ai) = 0f;
                     }
                     ItemDrop.ItemData ready = b.Action != Posture.Retreat ? ReadyAttack(ai, b, false) : null;
                     bool hadAttack = ready != null;
                     if (ready != null) Ready(ai, b, ready);
                     // A new plan at most every 2 s, and only when no attack is ready.
-                    if (!hadAttack && t >= b.NextTactics && !TryRunUp(ai, b, me, target, t)) { b.NextTactics = t + 2f; ChooseManeuver(ai, b, target, me, t); TryFront(ai, b, me, target); }   // a fresh plan at most every two seconds
+                    if (!hadAttack && now >= b.NextTactics && !TryRunUp(ai, b, p, target, now)) { b.NextTactics = now + 2f; ChooseManeuver(ai, b, target, p, now); TryFront(ai, b, p, target); }   // a fresh plan at most every two seconds
                 }
             }
-            if (Instance._verbose.Value) { if (!b.HasEncounter || bossPhase != b.Phase || (allies != b.Allies || enemies != b.Enemies) && t - b.LastLogTime > 8f) { Logger.LogInfo(string.Format(CultureInfo.InvariantCulture, "[WAI encounter] {0} id={1} target={2} allies={3} adversaries={4} powerBalance={5:+0.00;-0.00;0} hp={6:0%} bossPhase={7} attackDelay={8:0.000}s (vanilla={9:0.000}) circle={10:0.000}/{11:0.000} rage={12:0.00} fear={13:0.00}",
-                b.Character.name, v.GetZDO().m_uid, target.name, allies, enemies, evidence, b.Character.GetHealthPercentage(), bossPhase, ai.m_minAttackInterval, b.AttackInterval, ai.m_circleTargetInterval, ai.m_circleTargetDuration, b.Rage, b.Fear)); b.LastLogTime = t; } }
+            if (Instance._verbose.Value) { if (!b.HasEncounter || bossPhase != b.Phase || (allies != b.Allies || enemies != b.Enemies) && now - b.LastLogTime > 8f) { Logger.LogInfo(string.Format(CultureInfo.InvariantCulture, "[WAI encounter] {0} id={1} target={2} allies={3} adversaries={4} powerBalance={5:+0.00;-0.00;0} hp={6:0%} bossPhase={7} attackDelay={8:0.000}s (vanilla={9:0.000}) circle={10:0.000}/{11:0.000} rage={12:0.00} fear={13:0.00}",
+                b.Character.name, v.GetZDO().m_uid, target.name, allies, enemies, evidence, b.Character.GetHealthPercentage(), bossPhase, ai.m_minAttackInterval, b.AttackInterval, ai.m_circleTargetInterval, ai.m_circleTargetDuration, b.Rage, b.Fear)); b.LastLogTime = now; } }
             b.HasEncounter = true; b.Allies = allies; b.Enemies = enemies; b.Phase = bossPhase;
         }
         // Nearby creatures of the dead one's faction react to the loss; losing the leader hits harder.
