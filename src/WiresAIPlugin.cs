@@ -250,7 +250,6 @@ namespace WiresAI
             // swing back either.
             SinceLastAttack(h) = Mathf.Max(SinceLastAttack(h), ai.m_minAttackInterval);
             if (h.GetCurrentWeapon() != item) h.EquipItem(item, false);
-            // Matching the actor's stop frame check? No: set here the rest of this line holds.
             WeaponTimer(ai) = 1f;                                                                   // vanilla waits this out between swings
             // A repeat of the same attack is usually preceded by a short step; a change of attack rarely is.
             bool changed = item != done && Options.Count > 1;
@@ -482,7 +481,7 @@ namespace WiresAI
             float roll = Roll(p, ++b.Decisions);
             // Opening assessment: on a fresh encounter a bold personality commits
             // at once and a timid one hesitates, unless the roll says retreat.
-            bool freshStart = b.Counts[1] + b.Counts[2] + b.Counts[3] + b.Counts[4] == 0;
+            bool freshStart = b.Counts[(int)Posture.Commit] + b.Counts[(int)Posture.Probe] + b.Counts[(int)Posture.Hesitate] + b.Counts[(int)Posture.Retreat] == 0;
             float memberDisposition = aggression + courage;
             // Also makes every later roll clear the flee bar, for 10 s after a retreat.
             if (now - b.LastRetreat < 10f) flee = 0f;   // no second retreat straight after one
@@ -791,7 +790,7 @@ namespace WiresAI
             // Hide, run-up and caster-back run to their end even when an attack comes ready.
             b.BreaksForAttack = why != "hide" && why != "run-up" && why != "caster-back";
             b.PreTurn = Roll(p, ++b.Decisions) < SmartChance(p);
-            b.Counts[0]++;   // slot 0 counts maneuvers
+            b.Counts[(int)Posture.Vanilla]++;   // slot 0 counts maneuvers
             if (_verbose.Value) Logger.LogInfo("[WAI maneuver] " + b.View.GetZDO().m_uid + " " + pick + " reason=" + why);
         }
         private static void StopManeuver(Behavior b)
@@ -1260,7 +1259,7 @@ namespace WiresAI
                 b.Counts[(int)Posture.Retreat], b.Leader == null ? "-" : b.Leader == b.Character ? "self" : b.Leader.name, b.Character != null ? b.Character.GetHealthPercentage() : 0f, b.Counts[(int)Posture.Vanilla]));
             // Clears per-fight memory, so the next encounter starts fresh and counts as a fresh
             // opening.
-            System.Array.Clear(b.Counts, 0, b.Counts.Length); b.SeenParries = b.SeenRolls = b.SeenBlocks = 0; b.HoldUntil = 0f; b.DelayDecided = b.TimingDecided = false;
+            Array.Clear(b.Counts, 0, b.Counts.Length); b.SeenParries = b.SeenRolls = b.SeenBlocks = 0; b.HoldUntil = 0f; b.DelayDecided = b.TimingDecided = false;
             b.Action = Posture.Vanilla; b.NextDecisionAt = 0f; b.HasEncounter = false; b.Allies = b.Enemies = -1;
         }
         internal void Refresh(MonsterAI ai, Character candidate, float incomingDamage)
